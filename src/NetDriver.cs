@@ -233,6 +233,7 @@ namespace NetWork
 		/// </summary>
 		public void ReConnect()
 		{
+			OnStartReconnect();
 			m_netSocket.ReConnect();
 		}
 		
@@ -387,6 +388,10 @@ namespace NetWork
 			foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces()
 				        )
 			{
+				if (adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+				{
+					continue;
+				}
 				if (adapter.Description == "en0")
 				{
 					mac = adapter.GetPhysicalAddress().ToString();

@@ -656,6 +656,11 @@ namespace NetWork
 					m_ReceiveBuffer.Write ( recvBuffer, nRecvLength);
 				}
 			}
+			// 0 bytes with no error: the server closed the connection
+			else if (error == SocketError.Success)
+			{
+				Disconnect();
+			}
 		}
 
 		private Semaphore SendSeamphore = new Semaphore(0, 256);//信号量，最多只有256个数，初始值为0

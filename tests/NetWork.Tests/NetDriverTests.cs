@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using GameServer;
 using Xunit;
@@ -142,7 +143,7 @@ namespace NetWork.Tests
 		}
 
 		[Fact]
-		public void DisconnectLosesTheConnection()
+		public void DisconnectLosesTheConnectionAndReConnectGetsItBack()
 		{
 			StandInServer server = StartServer(true);
 			TestDriver driver = ConnectToGate(server, "player");
@@ -151,6 +152,45 @@ namespace NetWork.Tests
 			driver.Disconnect();
 			driver.WaitFor("OnLostConnect");
 			Assert.False(driver.IsConnect());
+
+			driver.m_events.Clear();
+			driver.ReConnect();
+			Assert.Equal(new[] { "OnStartReconnect" }, driver.m_events);
+			driver.WaitFor("OnConnectGateServerSucessful");
+			Echo(driver, GameMessage(101, 8));
+		}
+
+		[Fact]
+		public void ServerClosingLosesTheConnection()
+		{
+			StandInServer server = StartServer(true);
+			TestDriver driver = ConnectToGate(server, "player");
+			Echo(driver, GameMessage(100, 8));
+
+			server.Stop();
+			driver.WaitFor("OnLostConnect");
+			Assert.False(driver.IsConnect());
+		}
+
+		[Fact]
+		public void GetMacSkipsTheLoopback()
+		{
+			NetDriver driver = new NetDriver();
+			try
+			{
+				foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+				{
+					if (adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+					{
+						Assert.NotEqual("000000000000", driver.GetMac());
+						break;
+					}
+				}
+			}
+			finally
+			{
+				driver.Release();
+			}
 		}
 	}
 }
