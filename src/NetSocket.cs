@@ -202,10 +202,9 @@ namespace NetWork
 		/// 写入一个可变长度的网络消息数据包
 		/// </summary>
 		/// <param name="bytes">写入数据</param>
-		public void WriteMsg(byte [] bytes)
+		/// <param name="length">写入长度</param>
+		public void WriteMsg(byte [] bytes, int length)
 		{
-			int length = bytes.Length;
-			
 			// 在每个数据之前填上四个直接，代表数据的长度,假设填充的长度是小端模式(低位在前，高位在后)
 			//作用：接收时可以通过前四字节知道长度，读取之后的长度
 			byte[] prefix = BitConverter.GetBytes(length);
@@ -454,6 +453,7 @@ namespace NetWork
 			}
 			catch (SocketException)
 			{
+				m_eConnectState = ConnectState.ConnectComplete;
 			}
 		}
 
@@ -497,7 +497,7 @@ namespace NetWork
 			
 			lock(m_SendBuffer)
 			{
-				m_SendBuffer.WriteMsg(pData);
+				m_SendBuffer.WriteMsg(pData, nSize);
 			}
 			SendSeamphore.Release ();
 		}
@@ -532,7 +532,10 @@ namespace NetWork
 			if (m_eConnectState == ConnectState.ConnectComplete)
 			{
 				m_eConnectState = ConnectState.Connected;
-				m_NetCallBack.OnConnect();
+				if (m_NetCallBack != null)
+				{
+					m_NetCallBack.OnConnect();
+				}
 			}
 			
 			lock(m_ReceiveBuffer)
@@ -663,7 +666,7 @@ namespace NetWork
 			}
 		}
 
-		private Semaphore SendSeamphore = new Semaphore(0, 256);//信号量，最多只有256个数，初始值为0
+		private Semaphore SendSeamphore = new Semaphore(0, int.MaxValue);//信号量，初始值为0
 		private const int maxSize = 1024;
 		private byte [] recvBuffer = new byte[1024];
 
@@ -673,6 +676,7 @@ namespace NetWork
 		/// </summary>
 		public void ReConnect()
 		{
+			m_Socket.Close();
 			InitSocket();
 			Connect();
 		}

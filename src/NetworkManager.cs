@@ -441,7 +441,7 @@ public class StreamFile
 	public static string[] GetAllFileInPath(string addPath)
 	{
 		DirectoryInfo direct = new DirectoryInfo(  mPath  + addPath );
-		if (direct == null)
+		if (!direct.Exists)
 		{
 			return null;
 		}
@@ -521,7 +521,7 @@ public class StreamFile
 		}
 		else if(mode == "w")
 		{
-			mFileStream = info.OpenWrite();
+			mFileStream = info.Open(FileMode.Truncate, FileAccess.Write);
 		}
 		
 		if(mFileStream == null)
@@ -605,14 +605,9 @@ public class StreamFile
 	/// <param name="str"></param>
 	public void Write(string str)
 	{
-		char[] charArray = str.ToCharArray();
-		byte[] bytes = new byte[charArray.Length];
-		for (int i = 0; i < charArray.Length; ++i)
-		{
-			bytes[i] = (byte)charArray[i];
-		}
+		byte[] bytes = Encoding.UTF8.GetBytes(str);
 		
-		Write(charArray.Length);
+		Write(bytes.Length);
 		Write(bytes);
 	}
 	
@@ -686,13 +681,7 @@ public class StreamFile
 		Read(out length);
 		byte[] bytes = new byte[length];
 		Read(bytes);
-		char [] charArray = new char[length];
-		for (int i = 0; i < length; ++i)
-		{
-			charArray[i] = (char)bytes[i];
-		}
-		
-		str = new string(charArray);
+		str = Encoding.UTF8.GetString(bytes);
 	}
 	
 	/// <summary>

@@ -35,10 +35,11 @@ namespace NetWork.Tests
 			file.Write(4000000000u);
 			file.Write(0.75f);
 			file.Write("name");
+			file.Write("名字");
 			file.Close();
 
 			Assert.True(file.Open("save.dat", "r"));
-			Assert.Equal(2 + 4 + 4 + 4 + 4 + 4 + 4, file.GetDataSize());
+			Assert.Equal(2 + 4 + 4 + 4 + 4 + 4 + 4 + 4 + 6, file.GetDataSize());
 			file.Write(7);
 			byte[] bytes = new byte[2];
 			bool bl;
@@ -52,7 +53,9 @@ namespace NetWork.Tests
 			file.Read(out un);
 			file.Read(out f);
 			file.Read(out str);
-			Assert.Equal(26, file.GetDataSize());
+			string chinese;
+			file.Read(out chinese);
+			Assert.Equal(36, file.GetDataSize());
 			file.Close();
 			Assert.Equal(new byte[] { 1, 2 }, bytes);
 			Assert.True(bl);
@@ -60,6 +63,15 @@ namespace NetWork.Tests
 			Assert.Equal(4000000000u, un);
 			Assert.Equal(0.75f, f);
 			Assert.Equal("name", str);
+			Assert.Equal("名字", chinese);
+
+			// Writing again replaces the whole file.
+			Assert.True(file.Open("save.dat", "w"));
+			file.Write(9);
+			file.Close();
+			Assert.True(file.Open("save.dat", "r"));
+			Assert.Equal(4, file.GetDataSize());
+			file.Close();
 		}
 
 		[Fact]
