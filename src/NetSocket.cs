@@ -668,7 +668,7 @@ namespace NetWork
 
 		private Semaphore SendSeamphore = new Semaphore(0, int.MaxValue);//信号量，初始值为0
 		private const int maxSize = 1024;
-		private byte [] recvBuffer = new byte[1024];
+		private byte [] recvBuffer = new byte[maxSize];
 
 		#region others Method
 		/// <summary>
