@@ -272,8 +272,6 @@ namespace NetWork
 		public void OnReceiveMsg(byte[] pData, int nSize)
 		{
 			//已经确保消息长度不小于4
-			System.Type type = null; 
-			
 			uint id = System.BitConverter.ToUInt32(pData, 0);
 			
 			switch((CLIENT_CATEGORY)id)
@@ -281,8 +279,7 @@ namespace NetWork
 				//检查版本
 				case CLIENT_CATEGORY.GATE2CLIENT_CHECK_VERSION_RESULT:
 				
-					type = typeof(MSG_GATE2CLIENT_CHECK_VERSION_RESULT);
-					MSG_GATE2CLIENT_CHECK_VERSION_RESULT gate2ClientCheckVersionResult = (MSG_GATE2CLIENT_CHECK_VERSION_RESULT)StructConvert.ByteToStruct(pData, type);
+					MSG_GATE2CLIENT_CHECK_VERSION_RESULT gate2ClientCheckVersionResult = (MSG_GATE2CLIENT_CHECK_VERSION_RESULT)StructConvert.ByteToStruct(pData, typeof(MSG_GATE2CLIENT_CHECK_VERSION_RESULT));
 					
 					
 					if (gate2ClientCheckVersionResult.m_result == 0)
@@ -297,9 +294,7 @@ namespace NetWork
 				
 				case CLIENT_CATEGORY.CLIENT2LOGIN_AUTH_ACK:
 				
-					type = typeof(MSG_CLIENT2LOGIN_AUTH_ACK);
-					
-					MSG_CLIENT2LOGIN_AUTH_ACK loginok = (MSG_CLIENT2LOGIN_AUTH_ACK)StructConvert.ByteToStruct (pData, type);
+					MSG_CLIENT2LOGIN_AUTH_ACK loginok = (MSG_CLIENT2LOGIN_AUTH_ACK)StructConvert.ByteToStruct (pData, typeof(MSG_CLIENT2LOGIN_AUTH_ACK));
 					m_dwAccID = loginok.dwAccID;
 					
 					OnLoginSucessful();
@@ -308,9 +303,7 @@ namespace NetWork
 				
 				case CLIENT_CATEGORY.CLIENT2LOGIN_AUTH_NACK:
 
-					type = typeof(MSG_CLIENT2LOGIN_AUTH_NACK);
-					
-					MSG_CLIENT2LOGIN_AUTH_NACK loginNotOk = (MSG_CLIENT2LOGIN_AUTH_NACK)StructConvert.ByteToStruct (pData, type);
+					MSG_CLIENT2LOGIN_AUTH_NACK loginNotOk = (MSG_CLIENT2LOGIN_AUTH_NACK)StructConvert.ByteToStruct (pData, typeof(MSG_CLIENT2LOGIN_AUTH_NACK));
 
 					if(loginNotOk.dwAccountType == 0)
 					{
@@ -324,9 +317,7 @@ namespace NetWork
 
 				case CLIENT_CATEGORY.CLIENT2LOGIN_REGISGER_RESULT:
 
-					type = typeof(MSG_CLIENT2LOGIN_REGISGER_RESULT);
-					
-					MSG_CLIENT2LOGIN_REGISGER_RESULT regResult = (MSG_CLIENT2LOGIN_REGISGER_RESULT)StructConvert.ByteToStruct (pData, type);
+					MSG_CLIENT2LOGIN_REGISGER_RESULT regResult = (MSG_CLIENT2LOGIN_REGISGER_RESULT)StructConvert.ByteToStruct (pData, typeof(MSG_CLIENT2LOGIN_REGISGER_RESULT));
 					
 					if(regResult.dwResult == 0)
 					{
@@ -339,9 +330,7 @@ namespace NetWork
 				
 				case CLIENT_CATEGORY.CLIENT2LOGIN_GATEINFO_ACK:
 				//请求图服务器成功
-				type = typeof(MSG_CLIENT2LOGIN_GATEINFO_ACK);
-				
-				MSG_CLIENT2LOGIN_GATEINFO_ACK gateInfo = (MSG_CLIENT2LOGIN_GATEINFO_ACK)StructConvert.ByteToStruct(pData, type);
+				MSG_CLIENT2LOGIN_GATEINFO_ACK gateInfo = (MSG_CLIENT2LOGIN_GATEINFO_ACK)StructConvert.ByteToStruct(pData, typeof(MSG_CLIENT2LOGIN_GATEINFO_ACK));
 				
 				m_dwAccID = gateInfo.dwAccID;
 				m_dwSessionID = gateInfo.dwSessionID;

@@ -116,11 +116,9 @@ namespace NetWork
 		/// 写入一段数据
 		/// </summary>
 		/// <param name="bytes">字节数组</param>
-		/// <param name="size">写的长度</param>
-		public void Write(byte[] bytes, int size)
+		/// <param name="length">写的长度</param>
+		public void Write(byte[] bytes, int length)
 		{
-
-			int length = size;
 			if (length + m_nSize > m_nCapacity)
 			{
 				ResetData(m_nSize + ((length/4) + 4)*4);

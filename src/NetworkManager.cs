@@ -352,7 +352,7 @@ namespace NetWork
 			return bytes;
 		}
 		
-		static Byte _fillChar = (Byte)0;
+		static Byte _fillChar = 0;
 
 		/// <summary>
 		/// Structs to bytes array.
